@@ -1,0 +1,44 @@
+using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Verdict.RuleEngine.EntityFrameworkCore;
+
+#nullable disable
+
+namespace Verdict.RuleEngine.EntityFrameworkCore.SqlServer.Migrations;
+
+/// <inheritdoc />
+[DbContext(typeof(RuleEngineDbContext))]
+[Migration("20260829232211_Init")]
+public partial class Init : Migration
+{
+    /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        // The parent rule_engine.connectors table must already exist when this runs.
+        migrationBuilder.CreateTable(
+            name: "connector_versions",
+            schema: "rule_engine",
+            columns: table => new
+            {
+                connector_id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                version = table.Column<int>(type: "int", nullable: false)
+            },
+            constraints: table =>
+            {
+                // The composite key allows one row per connector and version number, so a repeated
+                // pair is rejected, while different connectors may reuse the same numbers.
+                table.PrimaryKey("pk_connector_versions", x => new { x.connector_id, x.version });
+                table.CheckConstraint("ck_connector_versions_definition_json", "[definition] IS NULL OR ISJSON([definition]) = 1");
+                // Restrict makes deleting a connector fail while any of its version rows remain,
+                // so versions must be removed first; nothing cascades.
+                table.ForeignKey(
+                    name: "fk_connector_versions_connectors",
+                    column: x => x.connector_id,
+                    principalSchema: "rule_engine",
+                    principalTable: "connectors",
+                    principalColumn: "id",
+                    onDelete: ReferentialAction.Restrict);
+            });
+    }
+}
