@@ -15,6 +15,20 @@ public partial class Init : Migration
     /// <inheritdoc />
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        migrationBuilder.EnsureSchema(name: "rule_engine");
+
+        foreach (var name in new[] { "rulesets", "ruleset_versions", "ruleset_test_runs", "connectors", "contract_schemas", "execution_traces", "recorded_exchanges", "audit_log" })
+        {
+            migrationBuilder.CreateTable(
+                name: name,
+                schema: "rule_engine",
+                columns: table => new
+                {
+                    id = table.Column<Guid>(type: "uniqueidentifier", nullable: false)
+                },
+                constraints: table => table.PrimaryKey("pk_" + name, x => x.id));
+        }
+
         // The parent rule_engine.connectors table must already exist when this runs.
         migrationBuilder.CreateTable(
             name: "connector_versions",
@@ -22,7 +36,8 @@ public partial class Init : Migration
             columns: table => new
             {
                 connector_id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                version = table.Column<int>(type: "int", nullable: false)
+                version = table.Column<int>(type: "int", nullable: false),
+                definition = table.Column<string>(type: "nvarchar(max)", nullable: true)
             },
             constraints: table =>
             {
