@@ -17,9 +17,9 @@ public class SqlServerRuleEngineTests
     [Fact]
     public void UseVerdictSqlServer_wires_migrations_history_table_and_guards()
     {
-        using var context = new RuleEngineDbContext(Options());
-        Assert.Equal(["20260829232211_Init"], context.Database.GetMigrations());
         var options = Options();
+        using var context = new RuleEngineDbContext(options);
+        Assert.Equal(["20260829232211_Init"], context.Database.GetMigrations());
         var sqlServer = RelationalOptionsExtension.Extract(options);
         Assert.Equal(("__ef_migrations", "rule_engine"), (sqlServer.MigrationsHistoryTableName, sqlServer.MigrationsHistoryTableSchema));
         var interceptors = options.FindExtension<CoreOptionsExtension>()!.Interceptors!;
